@@ -1,0 +1,6 @@
+namespace Zalredex.Core;
+
+/// <summary>
+/// None is the default value of an unset ProxyKind.
+/// </summary>
+public enum ProxyKind { None, Explicit, Pac }
