@@ -310,9 +310,9 @@ public static partial class DeviceCollector
         var parts = snapshot.Counts
             .OrderBy(kv => kv.Key, StringComparer.Ordinal)
             .Select(kv => string.Create(CultureInfo.InvariantCulture, $"{kv.Key}={kv.Value}"));
-        return string.Join(", ", parts)
+        return (string.Join(", ", parts)
                + (snapshot.VirtualMachine ? ", vm" : string.Empty)
                + (snapshot.Sandbox ? ", sandbox" : string.Empty)
-               + (snapshot.WinSidHash is null ? ", sid yok" : string.Empty);
+               + (snapshot.WinSidHash is null ? ", sid yok" : string.Empty)).TrimStart(',', ' ');
     }
 }
