@@ -94,8 +94,7 @@ namespace Zalredex.App
                 double workingSetMb=process.WorkingSet64/(1024.0*1024.0);
                 double privateMb=process.PrivateMemorySize64/(1024.0*1024.0);
                 double cacheMb=(App.Thumbnails?.MemoryUsageBytes??0)/(1024.0*1024.0);
-                Info(FormattableString.Invariant($"BELLEK {name}: çalışma seti {workingSetMb:F1} MB · özel {privateMb:F1} MB · "+
-                    $"yönetilen {managedMb:F1} MB · gen2 {GC.CollectionCount(2)} · kapak önbelleği {cacheMb:F1} MB · canlı {LeakTracker.Summarize()}"));
+                Info(FormattableString.Invariant($"BELLEK {name}: çalışma seti {workingSetMb:F1} MB · özel {privateMb:F1} MB · yönetilen {managedMb:F1} MB · gen2 {GC.CollectionCount(2)} · kapak önbelleği {cacheMb:F1} MB · canlı {LeakTracker.Summarize()}"));
             }
             catch(Exception ex) when(ex is InvalidOperationException or PlatformNotSupportedException)
             {

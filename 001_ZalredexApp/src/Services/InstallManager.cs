@@ -155,9 +155,9 @@ public sealed class InstallManager : IInstallDispatcher, IDisposable
             {
                 outcome = await _engine.InstallAsync(
                     job.Translation, job.SteamAppId, job.GamePath,
-                    replacePrevious: true, progress: progress,
-                    protectedJournalPaths: protectedJournals,
-                    cancellationToken: job.Cancellation.Token).ConfigureAwait(false);
+                    progress: progress,
+                    previousJournals: protectedJournals,
+                    ct: job.Cancellation.Token).ConfigureAwait(false);
             }
             catch (Exception ex)
             {
@@ -203,12 +203,12 @@ public sealed class InstallManager : IInstallDispatcher, IDisposable
                     // Show the translation's install note after a manual install.
                     // An automatic update is quiet by definition — never interrupt a session to show notes.
                     if (!job.IsAutomatic && !string.IsNullOrWhiteSpace(job.Translation.InstallNote))
-                        AppDialog.Show($"{job.GameName} — kurulum notu", job.Translation.InstallNote.Trim(), DialogKind.Info, confirmText: "Tamam");
+                        AppDialog.Show($"{job.GameName} — kurulum notu", job.Translation.InstallNote.Trim(), DialogKind.Info, primaryText: "Tamam");
                 }
                 else if (outcome.Cancelled)
                 {
-                    // A cancel counts as not failed, so Completion resolves false through the
-                    // finally block and not here.
+                    // A cancel counts as not failed, but Completion still resolves false,
+                    // because it carries outcome.Success.
                     job.IsFailed = false;
                     job.IsCancelled = true;
                     job.StatusText = "İptal edildi";
@@ -231,7 +231,7 @@ public sealed class InstallManager : IInstallDispatcher, IDisposable
                 }
                 JobCompleted?.Invoke(this, job);
                 // TrySetResult makes the later call in finally a no-op once this one has run.
-                job.Completion.TrySetResult(!job.IsFailed);
+                job.Completion.TrySetResult(outcome.Success);
             });
         }
         finally
@@ -275,7 +275,7 @@ public sealed class InstallManager : IInstallDispatcher, IDisposable
                 if (status.ApplyProgress is { } apply) { job.Progress = apply * 100; TaskbarProgress.SetProgress(apply * 100); }
                 job.Detail = status.Message;
                 break;
-            case InstallStage.RemovingOld:
+            case InstallStage.Finishing:
                 job.StatusText = "Tamamlanıyor";
                 job.Detail = null;
                 break;

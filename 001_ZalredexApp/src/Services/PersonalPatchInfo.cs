@@ -4,12 +4,12 @@ using Zalredex.Install.Personal;
 namespace Zalredex.App.Services;
 
 /// <summary>
-/// Only Install is required; omitted members keep their defaults: zero, false and the enum's
+/// No member is required; omitted members keep their defaults: null, zero, false and the enum's
 /// default.
 /// </summary>
 public sealed record PersonalPatchInfo
 {
-    public required InstallRecord Install { get; init; }
+    public InstallRecord? Install { get; init; }
     public int SuggestionCount { get; init; }
     public bool Supported { get; init; }
     public PersonalPatchStatus Active { get; init; }
