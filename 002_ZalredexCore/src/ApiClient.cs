@@ -293,7 +293,7 @@ public sealed class ApiClient : IDisposable
         var status = (int)response.StatusCode;
         ApiError? error = null;
         try { error = await response.Content.ReadFromJsonAsync<ApiError>(Json, ct).ConfigureAwait(false); }
-        catch (Exception ex) when (ex is JsonException or NotSupportedException or HttpRequestException) { }
+        catch (Exception ex) when (ex is JsonException or NotSupportedException or HttpRequestException or IOException) { }
         var display = error?.Error ?? status switch
         {
             401 => "Oturumunuz sona erdi. Lütfen yeniden giriş yapın.",

@@ -139,7 +139,7 @@ public partial class RequestsView : UserControl, IRefreshableView
             if (_rows.Count == 0)
             {
                 ListScroll.Visibility = Visibility.Collapsed;
-                State.ShowEmpty("Bekleyen istek yok", description: "İlk çeviri isteğini siz oluşturabilirsiniz.", icon: "IconClipboardList");
+                State.ShowEmpty("Bekleyen istek yok", body: "İlk çeviri isteğini siz oluşturabilirsiniz.", glyphKey: "IconClipboardList");
             }
             else
             {
@@ -158,7 +158,7 @@ public partial class RequestsView : UserControl, IRefreshableView
             }
             else
             {
-                _notice.Show(ex.DisplayMessage, NoticeKind.Error, auto: false);
+                _notice.Show(ex.DisplayMessage, NoticeKind.Error, autoHide: false);
             }
         }
         finally
@@ -208,7 +208,7 @@ public partial class RequestsView : UserControl, IRefreshableView
         }
         catch (ApiException ex)
         {
-            _notice.Show("Oy verilemedi: " + ex.DisplayMessage, NoticeKind.Error, auto: false);
+            _notice.Show("Oy verilemedi: " + ex.DisplayMessage, NoticeKind.Error, autoHide: false);
         }
         finally
         {
@@ -222,7 +222,7 @@ public partial class RequestsView : UserControl, IRefreshableView
         // instead.
         if (_createBlockReason is { } reason)
         {
-            _notice.Show(reason, NoticeKind.Warning, auto: false);
+            _notice.Show(reason, NoticeKind.Warning, autoHide: false);
             return;
         }
         NewRequestPanel.Visibility = NewRequestPanel.Visibility == Visibility.Visible ? Visibility.Collapsed : Visibility.Visible;
@@ -280,7 +280,7 @@ public partial class RequestsView : UserControl, IRefreshableView
         }
         catch (ApiException ex)
         {
-            _notice.Show(ex.DisplayMessage, NoticeKind.Error, auto: false);
+            _notice.Show(ex.DisplayMessage, NoticeKind.Error, autoHide: false);
         }
         finally
         {

@@ -84,7 +84,7 @@ public partial class UpdateOverlay : UserControl
             }
         }
 
-        SetStep(1);
+        SetStep(2);
         StopRunner();
 
         // Without a known percent the bar and percent text stay as they were.

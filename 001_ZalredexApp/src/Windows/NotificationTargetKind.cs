@@ -3,14 +3,16 @@ namespace Zalredex.App.Windows;
 public enum NotificationTargetKind
 {
     Profile,
+    User,
     Translation,
     Notifications,
     Requests,
     /// <summary>
     /// Pairs with ProtocolAction.OpenCevirimatik.
     /// </summary>
-    Cevirimatik,
+    Community,
     Settings,
-    News,
+    Announcements,
     External,
+    Home,
 }
