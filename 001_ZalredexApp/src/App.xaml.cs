@@ -108,7 +108,7 @@ public partial class App : Application
     public static bool RequestRestart()
     {
         if (Installs.HasActiveJobs) return false;
-        Exit(Environment.ProcessPath);
+        Quit(Environment.ProcessPath);
         return true;
     }
 
@@ -119,7 +119,7 @@ public partial class App : Application
     public static void NotifyInstallsChanged() => Updates.CheckTranslationsSoon();
 
     /// <summary>Servisleri durdurur, tek örnek kilidini bırakır, istenirse bir program başlatır ve çıkar.</summary>
-    internal static void Exit(string? startAfter = null, string arguments = "")
+    internal static void Quit(string? startAfter = null, string arguments = "")
     {
         Listening.Cancel();
         _scheduler?.Dispose();

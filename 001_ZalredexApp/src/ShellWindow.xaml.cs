@@ -51,7 +51,7 @@ public partial class ShellWindow : Window
             Visible = true,
         };
         _tray.ContextMenuStrip.Items.Add("Aç", null, (_, _) => ShowFromTray());
-        _tray.ContextMenuStrip.Items.Add("Çıkış", null, (_, _) => App.Exit());
+        _tray.ContextMenuStrip.Items.Add("Çıkış", null, (_, _) => App.Quit());
         _tray.DoubleClick += (_, _) => ShowFromTray();
 
         App.Api.SessionChanged += (_, _) => Dispatcher.BeginInvoke(ShowForSession);
@@ -395,7 +395,7 @@ public partial class ShellWindow : Window
             Overlay.ShowVerifying();
             Overlay.ShowInstalling();
             // Sessiz kurulum mevcut kurulumun üstüne kurar ve programı simge durumunda yeniden başlatır.
-            App.Exit(setup, "/SILENT");
+            App.Quit(setup, "/SILENT");
         }
         catch (Exception ex) when (ex is HttpRequestException or InvalidDataException or IOException
                                        or UnauthorizedAccessException or TaskCanceledException or System.ComponentModel.Win32Exception)
@@ -464,7 +464,7 @@ public partial class ShellWindow : Window
     protected override void OnClosed(EventArgs e)
     {
         base.OnClosed(e);
-        if (!_exiting) App.Exit();
+        if (!_exiting) App.Quit();
     }
 
     #endregion

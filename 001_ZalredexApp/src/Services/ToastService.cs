@@ -32,8 +32,9 @@ public sealed class ToastService
         if (!critical && !IsEnabled(kind)) return;
         try
         {
-            var launch = link is null ? "" :
-                $" activationType=\"protocol\" launch=\"{SecurityElement.Escape(new Uri(AppConfig.ApiBaseAddress, link).AbsoluteUri)}\"";
+            // Clicking opens the link on the site; a toast with an unreadable link still shows.
+            var launch = link is not null && Uri.TryCreate(AppConfig.ApiBaseAddress, link, out var target)
+                ? $" activationType=\"protocol\" launch=\"{SecurityElement.Escape(target.AbsoluteUri)}\"" : "";
             var xml = new XmlDocument();
             xml.LoadXml($"<toast{launch}><visual><binding template=\"ToastGeneric\"><text>{SecurityElement.Escape(title)}</text>" +
                 $"<text>{SecurityElement.Escape(body)}</text></binding></visual></toast>");

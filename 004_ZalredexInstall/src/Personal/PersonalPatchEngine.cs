@@ -40,8 +40,12 @@ public sealed class PersonalPatchEngine
   public static bool IsSupported(string journalPath) =>
       InstallJournal.IsComplete(journalPath) && Targets(InstallJournal.Read(journalPath)).Count > 0;
 
-  public PersonalPatchStatus GetStatus(string journalPath) =>
-      LoadState(StateDirectory(journalPath)) is { Count: > 0 } ? PersonalPatchStatus.Applied : PersonalPatchStatus.NotApplied;
+  public PersonalPatchStatus GetStatus(string journalPath)
+  {
+    // Okunamayan bir kayıt da uygulanmış bir yamanın izidir.
+    try { return LoadState(StateDirectory(journalPath)) is { Count: > 0 } ? PersonalPatchStatus.Applied : PersonalPatchStatus.NotApplied; }
+    catch (JsonException) { return PersonalPatchStatus.Applied; }
+  }
 
   public PersonalPatchResult Apply(string journalPath, IReadOnlyList<PersonalSuggestion> suggestions,
       IProgress<double>? progress, CancellationToken ct)

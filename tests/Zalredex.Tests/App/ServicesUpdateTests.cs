@@ -1,0 +1,40 @@
+using Zalredex.App.Services;
+using Zalredex.Core;
+
+namespace Zalredex.Tests.App;
+
+[Collection("api")]
+public sealed class ServicesUpdateTests(ApiServerFixture server) : IDisposable
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("zx-updates-").FullName;
+
+    public void Dispose() => Directory.Delete(_dir, true);
+
+    [Fact]
+    public async Task TranslationUpdatesAreFoundForNewerRevisionsOfInstalledTranslations()
+    {
+        var db = new LocalDb(_dir);
+        db.UpsertInstall(new InstallRecord { SteamAppId = 1184370, TranslationId = 101, Revision = 2, GameName = "Wrath" });
+        db.UpsertInstall(new InstallRecord { SteamAppId = 640820, TranslationId = 102, Revision = 2 });
+        db.UpsertInstall(new InstallRecord { SteamAppId = 632470, TranslationId = 103, Revision = 0 });
+        db.UpsertInstall(new InstallRecord { SteamAppId = 999, TranslationId = 555, Revision = 1 });
+        var settings = new AppSettings(Path.Combine(_dir, "settings.json"));
+        using var api = await server.SignInAsync();
+        using var updates = new UpdateService(server.Http, api, db, settings);
+
+        var pending = await updates.FindTranslationUpdatesAsync();
+
+        Assert.Equal([(101, 3, "Wrath"), (103, 1, "Disco Elysium")],
+            pending.Select(p => (p.Translation.Id, p.Translation.Revision, p.GameName)).OrderBy(p => p.Id));
+    }
+
+    [Fact]
+    public async Task NothingIsAskedWithoutASession()
+    {
+        var db = new LocalDb(_dir);
+        db.UpsertInstall(new InstallRecord { SteamAppId = 1184370, TranslationId = 101, Revision = 2 });
+        using var api = new ApiClient(server.BaseAddress);
+        using var updates = new UpdateService(server.Http, api, db, new AppSettings(Path.Combine(_dir, "settings.json")));
+        Assert.Empty(await updates.FindTranslationUpdatesAsync());
+    }
+}
