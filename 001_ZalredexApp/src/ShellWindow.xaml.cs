@@ -398,7 +398,7 @@ public partial class ShellWindow : Window
             App.Quit(setup, "/SILENT");
         }
         catch (Exception ex) when (ex is HttpRequestException or InvalidDataException or IOException
-                                       or UnauthorizedAccessException or TaskCanceledException or System.ComponentModel.Win32Exception)
+                                       or UnauthorizedAccessException or TaskCanceledException or Win32Exception)
         {
             AppLog.Warn("Uygulama güncellemesi tamamlanamadı: " + ex.Message);
             if (_update == manifest)

@@ -32,40 +32,50 @@ public static class ProtocolForwarder
     {
         try
         {
-            using var pipe = new NamedPipeClientStream(".", pipeName, PipeDirection.Out);
+            using var pipe = new NamedPipeClientStream(".", pipeName, PipeDirection.Out, PipeOptions.CurrentUserOnly);
             pipe.Connect(timeoutMs);
             JsonSerializer.Serialize(pipe, request);
             return true;
         }
         catch (TimeoutException) { return false; }
         catch (IOException) { return false; }
+        // Boru başka bir kullanıcınınsa istek verilmez.
+        catch (UnauthorizedAccessException) { return false; }
     }
 
     /// <summary>İptal edilene dek gelen istekleri <paramref name="received"/>'e verir (havuz iş parçacığında).
     /// Yol parçaları ayrıştırıcının kuralından geçmeyen istek atılır.</summary>
     public static async Task ListenAsync(string pipeName, Action<ProtocolRequest?> received, CancellationToken ct)
     {
-        while (!ct.IsCancellationRequested)
+        var next = Open(pipeName);
+        try
         {
-            ProtocolRequest? request;
-            try
+            while (true)
             {
-                await using var pipe = new NamedPipeServerStream(pipeName, PipeDirection.In, 1,
-                    PipeTransmissionMode.Byte, PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly);
+                var pipe = next;
                 await pipe.WaitForConnectionAsync(ct).ConfigureAwait(false);
-                request = await JsonSerializer.DeserializeAsync<ProtocolRequest?>(pipe, cancellationToken: ct).ConfigureAwait(false);
+                // Sıradaki örnek hemen açılır; arka arkaya gelen istek kapanmakta olan boruya düşmez.
+                next = Open(pipeName);
+                ProtocolRequest? request;
+                await using (pipe)
+                {
+                    try { request = await JsonSerializer.DeserializeAsync<ProtocolRequest?>(pipe, cancellationToken: ct).ConfigureAwait(false); }
+                    catch (Exception ex) when (ex is JsonException or IOException)
+                    {
+                        AppLog.Warn($"Yönlendirilen istek okunamadı: {ex.Message}");
+                        continue;
+                    }
+                }
+                if (request is null || IsSafe(request)) received(request);
             }
-            catch (OperationCanceledException) { return; }
-            catch (Exception ex) when (ex is JsonException or IOException)
-            {
-                AppLog.Warn($"Yönlendirilen istek okunamadı: {ex.Message}");
-                continue;
-            }
-
-            if (request is not null && !IsSafe(request)) continue;
-            received(request);
         }
+        catch (OperationCanceledException) { }
+        finally { await next.DisposeAsync().ConfigureAwait(false); }
     }
+
+    private static NamedPipeServerStream Open(string pipeName)
+        => new(pipeName, PipeDirection.In, NamedPipeServerStream.MaxAllowedServerInstances,
+            PipeTransmissionMode.Byte, PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly);
 
     private static bool IsSafe(ProtocolRequest r)
         => (r.Slug is null || ProtocolParser.IsSafeSegment(r.Slug))

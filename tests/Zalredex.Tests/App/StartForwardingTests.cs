@@ -16,7 +16,6 @@ public class StartForwardingTests
         foreach (var request in requests) Assert.True(ProtocolForwarder.TrySend(request, pipe, 5000));
         // Son istek güvenli bir bitiş işaretidir: ondan öncekiler de okunmuş olur.
         Assert.True(ProtocolForwarder.TrySend(null, pipe, 5000));
-        await Task.Delay(500); if (listening.IsCompleted) await listening;
         var list = new List<ProtocolRequest?>();
         while (list.Count == 0 || list[^1] is not null) list.Add(await received.Reader.ReadAsync(cts.Token));
         cts.Cancel();
