@@ -265,7 +265,7 @@ public partial class ShellWindow : Window
     }
 
     private static void OpenUser(string username)
-        => ExternalLink.Open(new Uri(AppConfig.ApiBaseAddress, "/kullanici/" + Uri.EscapeDataString(username)));
+        => ExternalLink.Open(new Uri(AppConfig.ApiBaseAddress, "/u/" + Uri.EscapeDataString(username)));
 
     /// <summary>zalredex:// isteği (başlangıçtan ya da ikinci örnekten). null yalnızca pencereyi öne getirir.</summary>
     internal void HandleRequest(ProtocolRequest? request)

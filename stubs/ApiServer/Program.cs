@@ -98,7 +98,7 @@ app.MapPost("/api/desktop/pair/claim", async (HttpRequest req) =>
     }
 });
 
-app.MapGet("/cihaz", (string? kod) =>
+app.MapGet("/cihaz", (string? code) =>
 {
     string pending;
     lock (gate)
@@ -107,7 +107,7 @@ app.MapGet("/cihaz", (string? kod) =>
     return Page(200, "Cihaz eşleştirme", $"""
         <p>Oturum: <b>{WebUtility.HtmlEncode(user.Username)}</b>. Uygulamanın gösterdiği kodu girin.</p>
         <form method="post" action="/cihaz">
-          <label>Kod <input name="userCode" value="{WebUtility.HtmlEncode(kod ?? "")}" autofocus></label>
+          <label>Kod <input name="userCode" value="{WebUtility.HtmlEncode(code ?? "")}" autofocus></label>
           <button name="action" value="approve">Onayla</button>
           <button name="action" value="deny">Reddet</button>
         </form>
