@@ -7,7 +7,6 @@ public enum InstallStage
   Downloading,
   Verifying,
   Applying,
-  RemovingOld,
   Finishing,
   Done,
 }

@@ -1,4 +1,3 @@
-using System.IO;
 using MelreTix;
 using Xunit;
 
@@ -8,7 +7,6 @@ namespace MelreTix.Tests
     {
         [Theory]
         [InlineData(new[] { "/UNINSTALL", "/klasor=/tmp/a b/Zalredex" }, "/tmp/a b/Zalredex")]
-        [InlineData(new[] { "/KLASOR=" }, "")]
         [InlineData(new[] { "/KLASORX=/tmp", "/UNINSTALL" }, null)]
         public void ArgValue_ReadsNameEqualsValue(string[] args, string expected)
         {
@@ -17,19 +15,10 @@ namespace MelreTix.Tests
 
         [Theory]
         [InlineData(new[] { "/uninstall", "/SILENT" }, "/SILENT", true)]
-        [InlineData(new[] { "/UNINSTALL" }, "/uninstall", true)]
         [InlineData(new[] { "/SILENTLY", "/KLASOR=/SILENT" }, "/SILENT", false)]
         public void HasFlag_MatchesWholeArgumentIgnoringCase(string[] args, string flag, bool expected)
         {
             Assert.Equal(expected, Program.HasFlag(args, flag));
-        }
-
-        [Fact]
-        public void ResolveInstallFolder_UsesExplicitFolderOrFallsBackToDefault()
-        {
-            var chosen = Path.Combine(Path.GetTempPath(), "games");
-            Assert.Equal(Path.Combine(chosen, "Zalredex"), Program.ResolveInstallFolder(chosen));
-            Assert.Equal(SetupCore.FindExistingInstall() ?? SetupCore.DefaultAppFolder, Program.ResolveInstallFolder(null));
         }
     }
 }

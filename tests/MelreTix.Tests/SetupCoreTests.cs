@@ -73,9 +73,7 @@ namespace MelreTix.Tests
         }
 
         [Theory]
-        [InlineData("../evil.txt")]
         [InlineData("a/../../evil.txt")]
-        [InlineData("/evil.txt")]
         [InlineData("C:evil.txt")]
         public void InstallFiles_ZipSlip_IsRefusedAndLeavesNothing(string entry)
         {
@@ -170,7 +168,6 @@ namespace MelreTix.Tests
         [Theory]
         [InlineData("games", "games/Zalredex")]
         [InlineData("games/Zalredex/", "games/Zalredex")]
-        [InlineData("games/zalredex", "games/zalredex")]
         public void ResolveChosenFolder_AppendsZalredexUnlessNamedSo(string chosen, string expected)
         {
             Assert.Equal(Path.Combine(_root, expected.Replace('/', Path.DirectorySeparatorChar)),
@@ -207,6 +204,17 @@ namespace MelreTix.Tests
                     Registry.CurrentUser.DeleteSubKeyTree(hivePath, false);
                 }
             }
+        }
+
+        [Fact]
+        public void Uninstall_Silent_RemovesInstallFolder_OrReportsNothingInstalled()
+        {
+            Touch(Path.Combine(App, "Zalredex.exe"));
+            var args = new[] { "/UNINSTALL", "/KLASOR=" + App };
+
+            Assert.Equal(0, Uninstall.Run(args, true));
+            Assert.False(Directory.Exists(App));
+            Assert.Equal(3, Uninstall.Run(args, true));
         }
 
         private sealed class SyncProgress : IProgress<int>

@@ -1,7 +1,6 @@
-using System.Diagnostics;
-using System.IO;
 using System.Runtime.InteropServices;
 using Zalredex.App.Services;
+using Zalredex.Install;
 
 namespace Zalredex.Steam;
 
@@ -32,46 +31,13 @@ public sealed class PlaySessionMonitor
         return new PlaySessionStatus(true, null);
     }
 
-    /// <summary>The name of a process of this session whose program lies in one of the folders, or null.</summary>
+    /// <summary>The file name of a process whose program lies in one of the folders, or null.</summary>
     private static string? FindRunningGame(IReadOnlyList<string> gameFolders)
-    {
-        // The trailing separator keeps D:\Games\X from matching a program in D:\Games\X2.
-        var prefixes = gameFolders
-            .Where(f => !string.IsNullOrWhiteSpace(f))
-            .Select(f => Path.GetFullPath(f).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar)
-            .ToList();
-        if (prefixes.Count == 0) return null;
-
-        var self = Environment.ProcessId;
-        int session;
-        using (var current = Process.GetCurrentProcess()) session = current.SessionId;
-        string? found = null;
-        foreach (var process in Process.GetProcesses())
-        {
-            using (process)
-            {
-                if (found is not null) continue;
-                try
-                {
-                    // Other users' sessions are not this user's play session.
-                    if (process.Id == self || process.SessionId != session) continue;
-                    var path = process.MainModule?.FileName;
-                    if (path is not null && prefixes.Any(p => path.StartsWith(p, StringComparison.OrdinalIgnoreCase)))
-                        found = process.ProcessName;
-                }
-                catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or InvalidOperationException or NotSupportedException)
-                {
-                    // Exited meanwhile, or protected (system and elevated processes): not a game of this user.
-                }
-            }
-        }
-        return found;
-    }
+        => gameFolders.Select(Preflight.FindRunningProcess).FirstOrDefault(name => name is not null);
 
     /// <summary>Time since the user's last keyboard or mouse input; null where Windows cannot tell.</summary>
     private static TimeSpan? IdleTime()
     {
-        if (!OperatingSystem.IsWindows()) return null;
         var info = new LastInputInfo { Size = (uint)Marshal.SizeOf<LastInputInfo>() };
         if (!GetLastInputInfo(ref info)) return null;
         // Both are tick counts in milliseconds; the unsigned difference survives the 49-day wrap.

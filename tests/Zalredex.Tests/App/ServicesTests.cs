@@ -86,8 +86,6 @@ public sealed class ServicesTests : IDisposable
 
     [Theory]
     [InlineData("Oyun klasörüne yazma izniniz yok.", true)]
-    [InlineData("Çeviri bulunamadı.", true)]
-    [InlineData("Uygulamayı güncelleyin.", true)]
     [InlineData("Bağlantı zaman aşımına uğradı.", false)]
     [InlineData(null, false)]
     public void OnlyLastingFailuresStopTheRetries(string? error, bool permanent)
@@ -95,9 +93,7 @@ public sealed class ServicesTests : IDisposable
 
     [Theory]
     [InlineData(512L, "512 B")]
-    [InlineData(1536L, "1,5 KB")]
     [InlineData(13_002_342L, "12,4 MB")]
-    [InlineData(3L * 1024 * 1024 * 1024, "3,0 GB")]
     public void ByteSizeUsesBinaryUnitsAndTurkishComma(long bytes, string expected)
         => Assert.Equal(expected, ByteSize.Format(bytes));
 

@@ -1,5 +1,6 @@
 using Zalredex.App.Services;
 using Zalredex.Core;
+using Zalredex.Updater;
 
 namespace Zalredex.Tests.App;
 
@@ -26,6 +27,21 @@ public sealed class ServicesUpdateTests(ApiServerFixture server) : IDisposable
 
         Assert.Equal([(101, 3, "Wrath"), (103, 1, "Disco Elysium")],
             pending.Select(p => (p.Translation.Id, p.Translation.Revision, p.GameName)).OrderBy(p => p.Id));
+    }
+
+    [Fact]
+    public async Task ManualAppUpdateCheckOffersTheSignedNewerRelease()
+    {
+        using var api = new ApiClient(server.BaseAddress);
+        using var updates = new UpdateService(server.Http, api, new LocalDb(_dir), new AppSettings(Path.Combine(_dir, "settings.json")));
+        UpdateManifest? raised = null;
+        updates.AppUpdateAvailable += (_, m) => raised = m;
+
+        var manifest = await updates.CheckAppUpdateNowAsync(manual: true);
+
+        Assert.Equal("1.1.0", manifest?.Version);
+        Assert.Same(manifest, raised);
+        Assert.False(updates.LastCheckFailed);
     }
 
     [Fact]

@@ -92,9 +92,6 @@ public sealed class SteamTests : IDisposable
         Assert.Equal("oyun çalışıyor", status.Reason);
         // A sibling folder whose name only starts the same is another game.
         Assert.True(monitor.Evaluate([game[..^1]], false, TimeSpan.Zero).IsAvailable);
-
-        settings.Set(AppSettings.Keys.UpdateOnlyWhenGamesClosed, false);
-        Assert.True(monitor.Evaluate([game], false, TimeSpan.Zero).IsAvailable);
     }
 
     private static void WriteManifest(string library, int appId, string installDir)

@@ -136,6 +136,28 @@ public sealed class InstallEngineTests(ApiServerFixture server) : IDisposable
     Assert.Equal(PersonalPatchStatus.NotApplied, patch.GetStatus(journal));
   }
 
+  [Fact]
+  public async Task AFailedApplyIsRolledBack()
+  {
+    using var api = await server.SignInAsync();
+    var data = Path.Combine(_temp, "veri");
+    var game = MakeGame();
+    // The old readme is backed up and overwritten first; the localization file's place is taken by a folder, so its move fails.
+    File.WriteAllText(Path.Combine(game, "Cevirihane-Okubeni.txt"), "eski");
+    File.Delete(Path.Combine(game, Localization));
+    Directory.CreateDirectory(Path.Combine(game, Localization));
+    var before = Snapshot(game);
+
+    var outcome = await new InstallEngine(api, data).InstallAsync(await api.GetTranslationAsync(TranslationId), 1184370, game);
+
+    Assert.False(outcome.Success);
+    Assert.True(outcome.RolledBack);
+    Assert.StartsWith("Kurulum geri alındı, oyununuz değişmedi.", outcome.Error);
+    Assert.Equal(before, Snapshot(game));
+    Assert.Empty(Directory.GetFiles(Path.Combine(data, "journals")));
+    Assert.False(Directory.Exists(Path.Combine(data, "backups")));
+  }
+
   [Theory]
   [InlineData(true)]
   [InlineData(false)]

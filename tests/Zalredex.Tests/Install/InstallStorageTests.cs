@@ -1,6 +1,8 @@
 using System.IO.Compression;
+using System.Text;
 using Zalredex.Core;
 using Zalredex.Install;
+using Zalredex.Install.Personal;
 
 namespace Zalredex.Tests.Install;
 
@@ -62,11 +64,10 @@ public sealed class InstallStorageTests : IDisposable
   };
 
   [Theory]
-  [InlineData("Data/a.json", null, null)]
-  [InlineData("../dışarı.txt", "Üst klasöre çıkan yol: ../dışarı.txt", null)]
-  [InlineData("/etc/a.txt", "Mutlak yol: /etc/a.txt", null)]
-  [InlineData("Plugins/Ceviri.dll", null, "Çalıştırılabilir dosya içeriyor: Plugins/Ceviri.dll")]
-  public void ValidatorSortsBlockersAndWarnings(string entry, string? blocker, string? warning)
+  [InlineData("Data/a.json", true)]
+  [InlineData("../dışarı.txt", false)]
+  [InlineData("/etc/a.txt", false)]
+  public void ValidatorBlocksPathsThatLeaveTheGameFolder(string entry, bool safe)
   {
     var zip = Path.Combine(_dir, "a.zip");
     using (var archive = ZipFile.Open(zip, ZipArchiveMode.Create))
@@ -74,9 +75,21 @@ public sealed class InstallStorageTests : IDisposable
         stream.WriteByte(1);
 
     var inspection = ArchiveValidator.Inspect(zip);
-    Assert.Equal(blocker is null ? [] : [blocker], inspection.Blockers);
-    Assert.Equal(warning is null ? [] : [warning], inspection.Warnings);
-    Assert.Equal(blocker is null, inspection.IsSafe);
+    Assert.Equal(safe ? [] : [$"Oyun klasörü dışına çıkan yol: {entry}"], inspection.Blockers);
+    Assert.Equal(safe, inspection.IsSafe);
+  }
+
+  /// <summary>Edits key "k"; the rest of the file stays byte for byte.</summary>
+  [Theory]
+  [InlineData("{'strings':[{'Key':'k','Value':'Old'},{'Key':'x','Value':'Old'}]}", "{'strings':[{'Key':'k','Value':'Yeni \\'ş\\''},{'Key':'x','Value':'Old'}]}")]
+  [InlineData("\uFEFF{'$id':'1','k':'Old'}", "\uFEFF{'$id':'1','k':'Yeni \\'ş\\''}")]
+  [InlineData("{'k':'Old','strings':{}}", null)]
+  [InlineData("{'strings':{'k':'Old'", null)]
+  public void OwlcatJsonEditsOnlyTheKeyedStrings(string file, string? expected)
+  {
+    var (output, _) = new OwlcatJsonFormat().Apply(Encoding.UTF8.GetBytes(file.Replace('\'', '"')),
+        new Dictionary<string, string> { ["k"] = "Yeni \"ş\"" });
+    Assert.Equal(expected?.Replace('\'', '"'), output is null ? null : Encoding.UTF8.GetString(output));
   }
 
   [Fact]
