@@ -86,6 +86,9 @@ public partial class App : Application
         Updates.Start();
         _scheduler = new AutoUpdateScheduler(Updates, Installs, Settings, new PlaySessionMonitor(Settings),
             _ => Task.FromResult(SteamGameFolders()));
+        // Otomatik kurulumun sonucu (başarı ya da aynı sürümün ilk başarısızlığı) bir kez bildirilir.
+        _scheduler.AutoInstallCompleted += (_, r) => Toasts.Show(r.Success ? ToastKind.TranslationUpdate : ToastKind.InstallFailed,
+            r.GameName, r.Success ? "Çeviri kendiliğinden güncellendi." : r.Error ?? "Çeviri güncellemesi kurulamadı.");
         _scheduler.Start();
         Attestation.StartHeartbeat();
         AppLog.ReportStartupMilestone("pencere hazır");
@@ -121,16 +124,17 @@ public partial class App : Application
     /// <summary>Servisleri durdurur, tek örnek kilidini bırakır, istenirse bir program başlatır ve çıkar.</summary>
     internal static void Quit(string? startAfter = null, string arguments = "")
     {
+        // Yeni örnek kilidi boş bulmalı: önce bırakılır, sonra başlatılır. Başlatılamazsa (ör. UAC
+        // reddedildi) hata çağırana gider ve servisler durdurulmadan program sürer.
+        _instance?.ReleaseMutex();
+        _instance?.Dispose();
+        _instance = null;
+        if (startAfter is not null) Process.Start(new ProcessStartInfo(startAfter, arguments) { UseShellExecute = true });
         Listening.Cancel();
         _scheduler?.Dispose();
         Updates.Dispose();
         Attestation.Dispose();
         (Current.MainWindow as ShellWindow)?.RemoveTrayIcon();
-        // Yeni örnek kilidi boş bulmalı: önce bırakılır, sonra başlatılır.
-        _instance?.ReleaseMutex();
-        _instance?.Dispose();
-        _instance = null;
-        if (startAfter is not null) Process.Start(new ProcessStartInfo(startAfter, arguments) { UseShellExecute = true });
         Current.Shutdown();
     }
 

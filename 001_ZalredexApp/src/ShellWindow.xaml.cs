@@ -61,7 +61,8 @@ public partial class ShellWindow : Window
             "Çeviri güncellemesi var", $"{info.Count} çevirinin yeni sürümü var: {string.Join(", ", info.GameNames)}");
         App.Installs.JobCompleted += (_, job) =>
         {
-            if (!job.IsCancelled)
+            // Otomatik kurulumları AutoUpdateScheduler bildirir (her başarısız denemede değil).
+            if (!job.IsCancelled && !job.IsAutomatic)
                 App.Toasts.Show(job.IsFailed ? ToastKind.InstallFailed : ToastKind.InstallFinished, job.GameName, job.StatusText);
         };
         ShowForSession();
@@ -154,7 +155,7 @@ public partial class ShellWindow : Window
                     _ = App.Attestation.SendDeniedAsync(pairing);
                     return claim.Message ?? "Giriş isteği reddedildi.";
                 case "expired":
-                    return "Giriş kodunun süresi doldu. Yeniden deneyin.";
+                    return claim.Message ?? "Giriş kodunun süresi doldu. Yeniden deneyin.";
             }
         }
         return "Giriş kodunun süresi doldu. Yeniden deneyin.";
@@ -464,7 +465,10 @@ public partial class ShellWindow : Window
     protected override void OnClosed(EventArgs e)
     {
         base.OnClosed(e);
-        if (!_exiting) App.Quit();
+        if (_exiting) return;
+        // WPF MainWindow'u OnClosed'dan önce boşaltır; App.Quit simgeyi bulamaz, burada kaldırılır.
+        RemoveTrayIcon();
+        App.Quit();
     }
 
     #endregion

@@ -38,10 +38,8 @@ public sealed class ApiClient : IDisposable
 
     public string? Username => _session?.Username;
 
-    /// <summary>Raised on sign-in, sign-out and when the session cannot be renewed.</summary>
+    /// <summary>Raised on sign-in and when the session cannot be renewed.</summary>
     public event EventHandler? SessionChanged;
-
-    public void SignOut() => SetSession(null, notify: true);
 
     // ── Giriş: cihaz eşleştirme ─────────────────────────────────────────────
 

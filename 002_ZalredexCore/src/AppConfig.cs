@@ -1,5 +1,3 @@
-using System.Reflection;
-
 namespace Zalredex.Core;
 
 /// <summary>
@@ -16,5 +14,5 @@ public static class AppConfig
 
     /// <summary>The site's API base address; ZALREDEX_API_BASE points it elsewhere (the stand-in server).</summary>
     public static Uri ApiBaseAddress { get; } = new(
-        Environment.GetEnvironmentVariable("ZALREDEX_API_BASE") is { Length: > 0 } v ? v : "https://cevirihane.com/");
+        Environment.GetEnvironmentVariable("ZALREDEX_API_BASE") is { Length: > 0 } v ? v : "https://zalredex.example/");
 }

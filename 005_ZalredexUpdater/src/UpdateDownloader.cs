@@ -10,7 +10,7 @@ public sealed class UpdateDownloader
 {
     private readonly HttpClient _http;
 
-    public UpdateDownloader(HttpClient http) => _http = http ?? throw new ArgumentNullException(nameof(http));
+    public UpdateDownloader(HttpClient http) => _http = http;
 
     /// <summary>Doğrulanmış paketin yolunu döndürür. Özet ya da boyut tutmazsa <see cref="InvalidDataException"/>.</summary>
     public async Task<string> DownloadAsync(UpdateManifest manifest, string directory,

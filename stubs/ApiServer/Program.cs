@@ -4,7 +4,8 @@
 //   dotnet run --project stubs/ApiServer -- <port> [--access-seconds N]
 // Port 0 picks a free port; the bound address is printed as "ApiServer: http://127.0.0.1:N/".
 // /cihaz is the site's page where the seeded (only) user approves or denies a device pairing.
-// Test-only: POST /stub/expire-access-tokens makes every issued access token expired.
+// Test-only: POST /stub/expire-access-tokens makes every issued access token expired; --exit-with-stdin makes the
+// server stop when its standard input closes, so it ends with the test process that started it, however that ends.
 using System.IO.Compression;
 using System.Net;
 using System.Security.Cryptography;
@@ -40,7 +41,6 @@ var sessions = new Dictionary<int, Session>();
 var accessTokens = new Dictionary<string, Access>();
 var grants = new Dictionary<string, (Translation Translation, DateTimeOffset ExpiresAt)>();
 var nonces = new HashSet<string>();
-var avatars = new Dictionary<string, (byte[] Bytes, string Type)>();
 var requestsStamp = 1;
 var nextSessionId = 1;
 
@@ -256,6 +256,7 @@ app.MapPatch("/api/me/account", async (HttpRequest req) =>
     var body = await req.ReadFromJsonAsync<JsonObject>();
     var username = (string?)body?["username"];
     var bio = (string?)body?["bio"];
+    if (bio?.Length > 500) return Error(400, "BIO_TOO_LONG", "Hakkında yazısı en fazla 500 karakter olabilir.");
     lock (gate)
     {
         if (username is not null && username != user.Username)
@@ -267,7 +268,6 @@ app.MapPatch("/api/me/account", async (HttpRequest req) =>
             user.Username = username;
             user.CanChangeUsernameAt = DateTimeOffset.UtcNow.AddDays(30);
         }
-        if (bio?.Length > 500) return Error(400, "BIO_TOO_LONG", "Hakkında yazısı en fazla 500 karakter olabilir.");
         if (bio is not null) user.Bio = bio;
         return Results.Json(new AccountResponse { Account = user.Account() });
     }
@@ -280,20 +280,12 @@ app.MapPost("/api/me/avatar", async (HttpRequest req) =>
     if (file is null) return Error(400, "NO_FILE", "Görsel dosyası gönderilmedi.");
     if (file.Length > 2 * 1024 * 1024) return Error(413, "FILE_TOO_LARGE", "Görsel en fazla 2 MB olabilir.");
     if (file.ContentType is not ("image/png" or "image/jpeg" or "image/webp")) return Error(415, "UNSUPPORTED_IMAGE", "Yalnız JPG, PNG ya da WEBP yüklenebilir.");
-    using var bytes = new MemoryStream();
-    await file.CopyToAsync(bytes);
-    var name = NewToken();
+    // The image itself is not kept or served: only the account's new address is.
     lock (gate)
     {
-        avatars[name] = (bytes.ToArray(), file.ContentType);
-        user.AvatarUrl = $"{req.Scheme}://{req.Host}/media/avatars/{name}";
+        user.AvatarUrl = $"{req.Scheme}://{req.Host}/media/avatars/{NewToken()}";
         return Results.Json(new AvatarUploadResponse { AvatarUrl = user.AvatarUrl });
     }
-});
-
-app.MapGet("/media/avatars/{name}", (string name) =>
-{
-    lock (gate) return avatars.TryGetValue(name, out var a) ? Results.Bytes(a.Bytes, a.Type) : Error(404, "NOT_FOUND", "Görsel bulunamadı.");
 });
 
 // ── Çeviriler, kütüphane, indirme ───────────────────────────────────────────
@@ -433,6 +425,7 @@ app.MapGet("/media/{name}", (string name) =>
 
 await app.StartAsync();
 Console.WriteLine("ApiServer: " + app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First() + "/");
+if (args.Contains("--exit-with-stdin")) _ = Task.Run(() => { Console.In.ReadToEnd(); app.Lifetime.StopApplication(); });
 await app.WaitForShutdownAsync();
 
 // ── Yardımcılar ─────────────────────────────────────────────────────────────
@@ -482,7 +475,7 @@ PairingClaim Issue(Session session)
     {
         Status = "approved", AccessToken = token, RefreshToken = session.RefreshToken,
         AccessExpiresAt = access.ExpiresAt, RefreshExpiresAt = session.RefreshExpiresAt,
-        User = new UserSummary { Username = user.Username, AvatarUrl = user.AvatarUrl },
+        User = new UserSummary { Username = user.Username },
     };
 }
 

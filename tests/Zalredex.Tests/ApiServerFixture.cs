@@ -6,7 +6,8 @@ namespace Zalredex.Tests;
 
 /// <summary>
 /// Runs the stand-in API server (stubs/ApiServer, built with the tests) as a child process on a free
-/// 127.0.0.1 port, once for the tests of the "api" collection; killed on dispose. Use it with
+/// 127.0.0.1 port, once for the tests of the "api" collection; killed on dispose, and it stops by
+/// itself when this process ends without disposing (its stdin pipe closes). Use it with
 /// <c>[Collection("api")]</c> and a constructor parameter of this type.
 /// </summary>
 public sealed class ApiServerFixture : IDisposable
@@ -18,7 +19,11 @@ public sealed class ApiServerFixture : IDisposable
         // bin/<Configuration>/<tfm>/ of the tests; the server is built in the same configuration.
         var configuration = Path.GetFileName(Path.GetDirectoryName(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar)));
         var dll = Path.Combine(RepoPaths.Root, "stubs", "ApiServer", "bin", configuration!, "net10.0", "ApiServer.dll");
-        _server = Process.Start(new ProcessStartInfo("dotnet") { ArgumentList = { dll, "0" }, RedirectStandardOutput = true, UseShellExecute = false })!;
+        _server = Process.Start(new ProcessStartInfo("dotnet")
+        {
+            ArgumentList = { dll, "0", "--exit-with-stdin" },
+            RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false,
+        })!;
         // The server prints "ApiServer: <address>" once it listens; the rest of its output is drained.
         var address = new TaskCompletionSource<string?>();
         _ = Task.Run(() =>

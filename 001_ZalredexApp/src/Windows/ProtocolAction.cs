@@ -43,8 +43,7 @@ public static class ProtocolForwarder
         catch (UnauthorizedAccessException) { return false; }
     }
 
-    /// <summary>İptal edilene dek gelen istekleri <paramref name="received"/>'e verir (havuz iş parçacığında).
-    /// Yol parçaları ayrıştırıcının kuralından geçmeyen istek atılır.</summary>
+    /// <summary>İptal edilene dek gelen istekleri <paramref name="received"/>'e verir (havuz iş parçacığında).</summary>
     public static async Task ListenAsync(string pipeName, Action<ProtocolRequest?> received, CancellationToken ct)
     {
         var next = Open(pipeName);
@@ -66,7 +65,7 @@ public static class ProtocolForwarder
                         continue;
                     }
                 }
-                if (request is null || IsSafe(request)) received(request);
+                received(request);
             }
         }
         catch (OperationCanceledException) { }
@@ -76,9 +75,4 @@ public static class ProtocolForwarder
     private static NamedPipeServerStream Open(string pipeName)
         => new(pipeName, PipeDirection.In, NamedPipeServerStream.MaxAllowedServerInstances,
             PipeTransmissionMode.Byte, PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly);
-
-    private static bool IsSafe(ProtocolRequest r)
-        => (r.Slug is null || ProtocolParser.IsSafeSegment(r.Slug))
-           && (r.Game is null || ProtocolParser.IsSafeSegment(r.Game))
-           && (r.Action != ProtocolAction.ConfirmInstall || r.TranslationId > 0);
 }

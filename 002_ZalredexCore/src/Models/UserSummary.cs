@@ -6,5 +6,4 @@ namespace Zalredex.Core.Models;
 public sealed record UserSummary
 {
     [JsonPropertyName("username")] public string Username { get; init; } = "";
-    [JsonPropertyName("avatarUrl")] public string? AvatarUrl { get; init; }
 }

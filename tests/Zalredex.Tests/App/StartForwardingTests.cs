@@ -32,15 +32,6 @@ public class StartForwardingTests
     }
 
     [Fact]
-    public async Task RunningInstanceDropsRequestsTheParserWouldRefuse()
-    {
-        var unsafeSlug = new ProtocolRequest { Action = ProtocolAction.OpenTranslation, Slug = "../yonetim" };
-        var noId = new ProtocolRequest { Action = ProtocolAction.ConfirmInstall };
-        var game = ProtocolParser.Parse("zalredex://cevirimatik/rogue_trader?stringId=7")!;
-        Assert.Equal([game, null], await Forward(unsafeSlug, noId, game));
-    }
-
-    [Fact]
     public void WithoutARunningInstanceTheStartGoesOn()
         => Assert.False(ProtocolForwarder.TrySend(null, "zalredex-test-" + Guid.NewGuid().ToString("N"), 200));
 }

@@ -86,6 +86,33 @@ public class ApiClientTests(ApiServerFixture server)
     }
 
     [Fact]
+    public async Task AnnouncementsAreListedWithoutSignIn()
+    {
+        using var api = new ApiClient(server.BaseAddress);
+        var news = (await api.GetAnnouncementsAsync()).Announcements;
+        Assert.Contains(news, a => a.Id == 3 && a.Link == "https://example.com/kur/101" && a.CreatedAt is not null);
+    }
+
+    [Fact]
+    public async Task AccountBioAndAvatarAreSaved()
+    {
+        using var api = await server.SignInAsync();
+        var image = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".png");
+        await File.WriteAllBytesAsync(image, [0x89, 0x50, 0x4E, 0x47]);
+        try
+        {
+            Assert.Equal("Yeni hakkında", (await api.UpdateAccountAsync(bio: "Yeni hakkında")).Bio);
+            var avatar = await api.UploadAvatarAsync(image);
+            var account = await api.GetAccountAsync();
+            Assert.Equal(("Yeni hakkında", avatar, "deneme_kullanici"), (account.Bio, account.AvatarUrl, account.Username));
+        }
+        finally
+        {
+            File.Delete(image);
+        }
+    }
+
+    [Fact]
     public async Task SignedOutCallIsRefused()
     {
         using var api = new ApiClient(server.BaseAddress);

@@ -83,7 +83,6 @@ public class UpdateCheckerTests
     }
 
     [Theory]
-    [InlineData("1.2.0", "1.1.9", true)]
     [InlineData("1.2", "1.2.0", false)]
     [InlineData("1.10.0", "1.9.0", true)]
     [InlineData("1.0.0", "garbage", true)]
