@@ -40,7 +40,7 @@ var pairings = new Dictionary<string, Pairing>();
 var sessions = new Dictionary<int, Session>();
 var accessTokens = new Dictionary<string, Access>();
 var grants = new Dictionary<string, (Translation Translation, DateTimeOffset ExpiresAt)>();
-var nonces = new HashSet<string>();
+var nonces = new Dictionary<string, DateTimeOffset>();
 var requestsStamp = 1;
 var nextSessionId = 1;
 
@@ -379,7 +379,7 @@ app.MapGet("/api/desktop/live", (HttpRequest req) =>
 app.MapGet("/api/desktop/device/nonce", () =>
 {
     var nonce = NewToken();
-    lock (gate) nonces.Add(nonce);
+    lock (gate) nonces[nonce] = DateTimeOffset.UtcNow.AddSeconds(300);
     return Results.Json(new DeviceNonce { Nonce = nonce, ExpiresInSeconds = 300 });
 });
 
@@ -488,11 +488,11 @@ static Pairing Current(Pairing pairing)
     return pairing;
 }
 
-// Nonce once only, a 64-hex install id and consent; null when the report is acceptable.
+// An unexpired nonce once only, a 64-hex install id and consent; null when the report is acceptable.
 IResult? CheckAttestation(DeviceAttestationPayload? payload)
 {
     lock (gate)
-        if (payload is null || !nonces.Remove(payload.Nonce)) return Error(400, "INVALID_NONCE", "Cihaz doğrulamasının süresi doldu; yeniden deneyin.");
+        if (payload is null || !nonces.Remove(payload.Nonce, out var expiresAt) || expiresAt <= DateTimeOffset.UtcNow) return Error(400, "INVALID_NONCE", "Cihaz doğrulamasının süresi doldu; yeniden deneyin.");
     if (!Regex.IsMatch(payload.InstallId, "^[0-9a-f]{64}$")) return Error(400, "INVALID_INSTALL_ID", "Kurulum kimliği geçersiz.");
     return payload.Consent ? null : Error(400, "CONSENT_REQUIRED", "Cihaz raporu için onay gerekiyor.");
 }

@@ -9,7 +9,7 @@ namespace Zalredex.Tests.Updater;
 public class UpdateCheckerTests
 {
     /// <summary>The private half of ReleaseKey, kept only in stubs/ for the stand-in server.</summary>
-    internal static ECDsa StubReleaseKey()
+    static ECDsa StubReleaseKey()
     {
         var key = ECDsa.Create();
         key.ImportFromPem(File.ReadAllText(Path.Combine(RepoPaths.Root, "stubs", "release-key.pem")));
