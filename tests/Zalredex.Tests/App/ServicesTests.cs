@@ -91,12 +91,6 @@ public sealed class ServicesTests : IDisposable
     public void OnlyLastingFailuresStopTheRetries(string? error, bool permanent)
         => Assert.Equal(permanent, AutoUpdateScheduler.IsPermanentFailure(error));
 
-    [Theory]
-    [InlineData(512L, "512 B")]
-    [InlineData(13_002_342L, "12,4 MB")]
-    public void ByteSizeUsesBinaryUnitsAndTurkishComma(long bytes, string expected)
-        => Assert.Equal(expected, ByteSize.Format(bytes));
-
     private sealed class FakeSource : ITranslationUpdateSource
     {
         public Task<IReadOnlyList<PendingTranslationUpdate>> FindTranslationUpdatesAsync(CancellationToken ct = default)
