@@ -14,7 +14,7 @@ public static class ArchiveSignature
       SignatureVerifier.Verify(Message(translationId, sha256, size), signature);
 
   /// <summary>UTF-8 of "{id}|{sha256 lowercase}|{size}"; the size is empty when unknown.</summary>
-  internal static byte[] Message(int translationId, string sha256, long? size) =>
+  private static byte[] Message(int translationId, string sha256, long? size) =>
       Encoding.UTF8.GetBytes(string.Create(CultureInfo.InvariantCulture,
           $"{translationId}|{sha256.ToLowerInvariant()}|{size}"));
 }

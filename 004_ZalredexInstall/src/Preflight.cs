@@ -57,9 +57,10 @@ public static class Preflight
   /// <summary>Oyun klasöründen çalışan bir sürecin dosya adı; yoksa null.</summary>
   public static string? FindRunningProcess(string gamePath)
   {
-    foreach (var process in Process.GetProcesses())
+    var processes = Process.GetProcesses();
+    try
     {
-      using (process)
+      foreach (var process in processes)
       {
         try
         {
@@ -72,8 +73,13 @@ public static class Preflight
         {
         }
       }
+      return null;
     }
-    return null;
+    finally
+    {
+      // Bulunduğunda döngü erken biter; kalan süreçler de bırakılır.
+      foreach (var process in processes) process.Dispose();
+    }
   }
 
   private static long? FreeBytes(string path)
