@@ -63,7 +63,7 @@ public partial class ShellWindow : Window
         {
             // Otomatik kurulumları AutoUpdateScheduler bildirir (her başarısız denemede değil).
             if (!job.IsCancelled && !job.IsAutomatic)
-                App.Toasts.Show(job.IsFailed ? ToastKind.InstallFailed : ToastKind.InstallFinished, job.GameName, job.StatusText);
+                App.Toasts.Show(job.IsFailed ? ToastKind.InstallFailed : ToastKind.InstallFinished, job.GameName, job.Detail ?? job.StatusText);
         };
         ShowForSession();
     }

@@ -87,6 +87,10 @@ public sealed class InstallEngine
     {
       return Fail(ex.Message);
     }
+    catch (OperationCanceledException)
+    {
+      return Cancel("Kurulum iptal edildi; oyununuz değişmedi.");
+    }
     // The hash in the download grant takes precedence. The summary's hash is used only when the
     // grant carries none.
     var archiveSha256 = string.IsNullOrWhiteSpace(grant.ArchiveSha256)

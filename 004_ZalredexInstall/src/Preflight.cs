@@ -18,7 +18,7 @@ public static class Preflight
         && Version.TryParse(minAppVersion, out var required)
         && Version.TryParse(appVersion, out var current)
         && current < required)
-      return Blocked($"Bu çeviri Çevirihane {minAppVersion} veya üstünü gerektiriyor (sizdeki {appVersion}). Uygulamayı güncelleyip tekrar deneyin.");
+      return Blocked($"Bu çeviri için Çevirihane {minAppVersion} veya üstü sürümü gerekiyor (sizdeki {appVersion}). Uygulamayı güncelleyin.");
 
     if (!Directory.Exists(gamePath))
       return Blocked($"Oyun klasörü bulunamadı: “{gamePath}”.");

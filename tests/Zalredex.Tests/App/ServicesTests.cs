@@ -6,6 +6,8 @@ using Zalredex.Steam;
 
 namespace Zalredex.Tests.App;
 
+// AppLog's folder is shared: the classes that set it run one after another.
+[Collection("logs")]
 public sealed class ServicesTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("zx-services-").FullName;
@@ -84,12 +86,36 @@ public sealed class ServicesTests : IDisposable
         Assert.Equal(1, dispatcher.Calls);
     }
 
+    [Fact]
+    public void LogsLastWrittenOverAWeekAgoAreDeleted()
+    {
+        var old = Path.Combine(AppLog.Directory, "zalredex-20200101.log");
+        var recent = Path.Combine(AppLog.Directory, "zalredex-20200102.log");
+        File.WriteAllText(old, "");
+        File.WriteAllText(recent, "");
+        File.SetLastWriteTime(old, DateTime.Now.AddDays(-8));
+        File.SetLastWriteTime(recent, DateTime.Now.AddDays(-6));
+
+        AppLog.Cleanup();
+
+        Assert.False(File.Exists(old));
+        Assert.True(File.Exists(recent));
+    }
+
     [Theory]
     [InlineData("Oyun klasörüne yazma izniniz yok.", true)]
     [InlineData("Bağlantı zaman aşımına uğradı.", false)]
     [InlineData(null, false)]
+    [MemberData(nameof(NewerAppRequired))]
     public void OnlyLastingFailuresStopTheRetries(string? error, bool permanent)
         => Assert.Equal(permanent, AutoUpdateScheduler.IsPermanentFailure(error));
+
+    public static TheoryData<string?, bool> NewerAppRequired => new()
+    {
+        { Zalredex.Install.Preflight.Check(_any, _any, 0, "99.0", "1.0.0", _any).Blocker, true },
+    };
+
+    private static readonly string _any = Path.GetTempPath();
 
     private sealed class FakeSource : ITranslationUpdateSource
     {

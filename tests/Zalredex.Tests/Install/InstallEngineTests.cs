@@ -158,6 +158,21 @@ public sealed class InstallEngineTests(ApiServerFixture server) : IDisposable
     Assert.False(Directory.Exists(Path.Combine(data, "backups")));
   }
 
+  [Fact]
+  public async Task ACancelBeforeTheDownloadEndsCancelled()
+  {
+    using var api = await server.SignInAsync();
+    var game = MakeGame();
+    var before = Snapshot(game);
+
+    var outcome = await new InstallEngine(api, Path.Combine(_temp, "veri"))
+        .InstallAsync(await api.GetTranslationAsync(TranslationId), 1184370, game, ct: new CancellationToken(canceled: true));
+
+    Assert.True(outcome.Cancelled);
+    Assert.Equal("Kurulum iptal edildi; oyununuz değişmedi.", outcome.Error);
+    Assert.Equal(before, Snapshot(game));
+  }
+
   [Theory]
   [InlineData(true)]
   [InlineData(false)]

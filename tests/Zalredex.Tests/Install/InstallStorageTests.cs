@@ -95,7 +95,7 @@ public sealed class InstallStorageTests : IDisposable
   [Fact]
   public void PreflightBlocksAnOldAppAndAMissingGameFolder()
   {
-    Assert.Contains("2.0 veya üstünü", Preflight.Check(_dir, _dir, 10, "2.0", "1.0.0", _dir).Blocker);
+    Assert.Contains("2.0 veya üstü sürümü gerekiyor", Preflight.Check(_dir, _dir, 10, "2.0", "1.0.0", _dir).Blocker);
     Assert.Contains("bulunamadı", Preflight.Check(Path.Combine(_dir, "yok"), _dir, 10, null, "1.0.0", _dir).Blocker);
     Assert.Equal(new PreflightResult(true, null, false), Preflight.Check(_dir, Path.Combine(_dir, "Data", "Lang"), 10, "1.0", "1.0.0", _dir));
   }
