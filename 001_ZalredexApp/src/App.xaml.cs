@@ -91,6 +91,8 @@ public partial class App : Application
             r.GameName, r.Success ? "Çeviri kendiliğinden güncellendi." : r.Error ?? "Çeviri güncellemesi kurulamadı.");
         _scheduler.Start();
         Attestation.StartHeartbeat();
+        // Eski günlükler arka planda silinir; pencere beklemez.
+        _ = Task.Run(AppLog.Cleanup);
         AppLog.ReportStartupMilestone("pencere hazır");
     }
 

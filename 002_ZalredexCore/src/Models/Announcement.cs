@@ -6,6 +6,8 @@ namespace Zalredex.Core.Models;
 public sealed record Announcement
 {
     [JsonPropertyName("id")] public int Id { get; init; }
+    [JsonPropertyName("title")] public string? Title { get; init; }
+    [JsonPropertyName("content")] public string? Content { get; init; }
     [JsonPropertyName("createdAt")] public DateTimeOffset? CreatedAt { get; init; }
     [JsonPropertyName("link")] public string? Link { get; init; }
 }

@@ -5,6 +5,7 @@ using Zalredex.Steam;
 
 namespace Zalredex.Tests.App;
 
+[Collection("logs")]
 public sealed class SteamTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("zx-steam-").FullName;

@@ -90,7 +90,8 @@ public class ApiClientTests(ApiServerFixture server)
     {
         using var api = new ApiClient(server.BaseAddress);
         var news = (await api.GetAnnouncementsAsync()).Announcements;
-        Assert.Contains(news, a => a.Id == 3 && a.Link == "https://example.com/kur/101" && a.CreatedAt is not null);
+        Assert.Contains(news, a => a.Id == 3 && a.Link == "https://example.com/kur/101" && a.CreatedAt is not null
+            && a.Title == "Yeni çeviri: Pathfinder" && a.Content == "Wrath of the Righteous çevirisi güncellendi.");
     }
 
     [Fact]
