@@ -139,9 +139,16 @@ namespace Zalredex.App
                 var cutoff=DateTime.Now.AddDays(-7);
                 foreach(var file in System.IO.Directory.EnumerateFiles(Directory,"zalredex-*.log"))
                 {
-                    // Age is judged by last write time, not by the date in the file name.
-                    if(System.IO.File.GetLastWriteTime(file)<cutoff)
-                        System.IO.File.Delete(file);
+                    // Age is judged by last write time, not by the date in the file name. A file
+                    // that cannot be deleted is skipped; the others are still cleaned up.
+                    try
+                    {
+                        if(System.IO.File.GetLastWriteTime(file)<cutoff)
+                            System.IO.File.Delete(file);
+                    }
+                    catch(Exception ex) when(ex is System.IO.IOException or System.UnauthorizedAccessException)
+                    {
+                    }
                 }
             }
             catch(System.IO.IOException)

@@ -137,7 +137,7 @@ public sealed class Freshness
     /// <summary>
     /// Runs <paramref name="refresh"/> unless one is running. Caller-owned failure handling (the
     /// window shows its own error) must live inside the delegate, so one failure stops nothing in
-    /// the sync loop.
+    /// the sync loop; the delegate calls <see cref="MarkLoaded"/> itself when its load succeeds.
     /// </summary>
     public async Task RunAsync(Func<Task> refresh)
     {
@@ -149,10 +149,9 @@ public sealed class Freshness
         _running = true;
         try
         {
+            // A failed load, thrown or handled inside the delegate, leaves the area stale or old,
+            // so it is tried again next cycle.
             await refresh().ConfigureAwait(true);
-            // Runs only when the load succeeds; if it throws, the area stays stale or old and is
-            // tried again next cycle.
-            MarkLoaded();
         }
         finally
         {

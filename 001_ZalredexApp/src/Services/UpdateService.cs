@@ -162,11 +162,12 @@ public sealed class UpdateService : ITranslationUpdateSource, IDisposable
             {
                 try
                 {
-                    // Per-round errors are only logged, so one failed round does not stop the
-                    // loop; cancellation reaches the outer catch and ends it.
+                    // Per-round errors, a request's timeout among them, are only logged, so one
+                    // failed round does not stop the loop; cancelling ct reaches the outer catch
+                    // and ends it.
                     await action(ct).ConfigureAwait(false);
                 }
-                catch (Exception ex) when (ex is not OperationCanceledException)
+                catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
                 {
                     AppLog.Warn($"Güncelleme denetimi turu başarısız: {ex.Message}");
                 }

@@ -56,6 +56,9 @@ public partial class DownloadsView : UserControl
         {
             _queue.Jobs.CollectionChanged -= OnJobsChanged;
             _queue.JobCompleted -= OnJobCompleted;
+            // The next Loaded's Rebuild subscribes to the jobs again.
+            foreach (var job in _tracked) job.PropertyChanged -= OnJobPropertyChanged;
+            _tracked.Clear();
         };
         // Fills the lists before the first Loaded so the screen is never shown empty by mistake.
         Rebuild();
@@ -91,6 +94,12 @@ public partial class DownloadsView : UserControl
 
     private void Rebuild()
     {
+        // Jobs that left the manager's list (a retry replaces its job) are no longer followed.
+        foreach (var gone in _tracked.Where(j => !_queue.Jobs.Contains(j)).ToList())
+        {
+            gone.PropertyChanged -= OnJobPropertyChanged;
+            _tracked.Remove(gone);
+        }
         foreach (var job in _queue.Jobs)
         {
             // Add returns false for a job already tracked, so each job gets one handler however

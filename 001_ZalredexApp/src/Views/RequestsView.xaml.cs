@@ -149,6 +149,8 @@ public partial class RequestsView : UserControl, IRefreshableView
         }
         catch (ApiException ex)
         {
+            // The failed page is asked for again at the next scroll.
+            if (!first && generation == _generation) _page--;
             LoadingMore.Visibility = Visibility.Collapsed;
             Motion.StopSpin(MoreSpinner);
             if (_rows.Count == 0)

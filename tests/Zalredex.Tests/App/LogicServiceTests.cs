@@ -150,7 +150,7 @@ public class LogicServiceTests
 
         var gate = new TaskCompletionSource();
         var runs = 0;
-        var first = fresh.RunAsync(async () => { runs++; await gate.Task; });
+        var first = fresh.RunAsync(async () => { runs++; await gate.Task; fresh.MarkLoaded(); });
         Assert.False(fresh.IsDue(t0));
         await fresh.RunAsync(() => { runs++; return Task.CompletedTask; });
         gate.SetResult();
@@ -158,7 +158,10 @@ public class LogicServiceTests
         Assert.Equal(1, runs);
         Assert.False(fresh.IsDue());
 
+        // A view's refresh handles its own failure and marks only a successful load: the area stays due.
         fresh.MarkStale();
+        await fresh.RunAsync(() => Task.CompletedTask);
+        Assert.True(fresh.IsDue());
         await Assert.ThrowsAsync<InvalidOperationException>(() => fresh.RunAsync(() => throw new InvalidOperationException()));
         Assert.True(fresh.IsDue());
     }

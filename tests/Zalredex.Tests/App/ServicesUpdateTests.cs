@@ -1,3 +1,4 @@
+using System.Reflection;
 using Zalredex.App.Services;
 using Zalredex.Core;
 using Zalredex.Updater;
@@ -42,6 +43,25 @@ public sealed class ServicesUpdateTests(ApiServerFixture server) : IDisposable
         Assert.Equal("1.1.0", manifest?.Version);
         Assert.Same(manifest, raised);
         Assert.False(updates.LastCheckFailed);
+    }
+
+    [Fact]
+    public async Task ARoundThatTimesOutDoesNotEndThePeriodicChecks()
+    {
+        using var stop = new CancellationTokenSource();
+        var rounds = 0;
+        // The first round's request times out, as HttpClient reports it; the second round ends the run.
+        Func<CancellationToken, Task> round = _ =>
+        {
+            if (++rounds == 1) return Task.FromException(new TaskCanceledException("zaman aşımı"));
+            stop.Cancel();
+            return Task.CompletedTask;
+        };
+        var loop = (Task)typeof(UpdateService).GetMethod("RunLoopAsync", BindingFlags.NonPublic | BindingFlags.Static)!
+            .Invoke(null, [TimeSpan.FromMilliseconds(10), round, stop.Token])!;
+
+        await loop.WaitAsync(TimeSpan.FromSeconds(30));
+        Assert.Equal(2, rounds);
     }
 
     [Fact]
