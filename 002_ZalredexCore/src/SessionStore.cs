@@ -101,7 +101,7 @@ public sealed class SessionStore
         {
             if (File.Exists(_path)) File.Delete(_path);
         }
-        catch (IOException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
         }
     }
