@@ -181,9 +181,6 @@ public sealed class InstallEngine
         return Fail($"“{runningLate}” çalışıyor. Oyunu kapatıp tekrar deneyin; oyun dosyalarına dokunulmadı.");
 
       // 5) Önceki kurulum varsa geri al.
-      var previousJournalList = (previousJournals ?? [])
-          .Where(File.Exists)
-          .ToList();
       // This list includes journals the caller passed plus journals in the journal folder whose
       // "begin" entry names this Steam app id.
       var previousJournalPaths = JournalsFor(_journalRoot, steamAppId, previousJournals);
@@ -205,9 +202,10 @@ public sealed class InstallEngine
               $"{string.Join(", ", rollbackFailures.Take(5))}\n" +
               "Oyunu kapatıp tekrar deneyin. Sürerse Steam'de oyunun " +
               "Özellikler → Yüklü Dosyalar → \"Oyun dosyalarının bütünlüğünü doğrula\" onarır.");
-        // This flag only turns on when the caller passed journals that still exist. It decides
-        // whether failure messages report that the previous translation was removed.
-        replacedPrevious = previousJournalList.Count > 0;
+        // This flag turns on whenever a previous install was rolled back, whether the caller passed
+        // its journal or it was found in the journal folder. It decides whether failure messages
+        // report that the previous translation was removed.
+        replacedPrevious = previousJournalPaths.Count > 0;
       }
 
       // This is the last cancellation point before the new journal exists on disk.
@@ -240,15 +238,17 @@ public sealed class InstallEngine
                 }
                 : Cancel("Kurulum iptal edildi; oyununuz değişmedi.");
 
-          var message = !applied.RolledBack
+          // The game counts as unchanged only when every file was restored.
+          var message = !applied.RolledBack || applied.RollbackFailures.Count > 0
               ? applied.Error ?? "Kurulum başarısız."
               : $"Kurulum geri alındı, oyununuz değişmedi. Sebep: {applied.Error}";
           if (applied.RollbackFailures.Count > 0)
             message += $"\n\nGeri alınamayan {applied.RollbackFailures.Count} dosya var: " +
                        string.Join(", ", applied.RollbackFailures.Take(5));
-          // When the previous installation was already removed, this message replaces the rollback
-          // details. The user is told the game is back to its original state.
-          if (replacedPrevious)
+          // When the previous installation was already removed and this one was rolled back in
+          // full, this message replaces the rollback details: the game is back to its original
+          // state. Otherwise the details, with the files not restored, stay.
+          if (replacedPrevious && applied.RolledBack && applied.RollbackFailures.Count == 0)
             message = PreviousRemovedMessage(applied.Error);
           return new InstallOutcome
           {

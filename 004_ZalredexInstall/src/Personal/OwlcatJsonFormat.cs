@@ -206,10 +206,11 @@ internal sealed class OwlcatJsonFormat : ILocalizationFormat
                 }
             }
         }
-        catch (JsonException)
+        catch (Exception ex) when (ex is JsonException or InvalidOperationException)
         {
-            // Malformed JSON yields no slots, so ReadIndex returns an empty index and Apply
-            // changes nothing.
+            // Malformed JSON, or a string that is not UTF-8 (GetString throws
+            // InvalidOperationException), yields no slots, so ReadIndex returns an empty index and
+            // Apply changes nothing.
             return [];
         }
 
