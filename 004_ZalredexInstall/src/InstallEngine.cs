@@ -202,10 +202,10 @@ public sealed class InstallEngine
               $"{string.Join(", ", rollbackFailures.Take(5))}\n" +
               "Oyunu kapatıp tekrar deneyin. Sürerse Steam'de oyunun " +
               "Özellikler → Yüklü Dosyalar → \"Oyun dosyalarının bütünlüğünü doğrula\" onarır.");
-        // This flag turns on whenever a previous install was rolled back, whether the caller passed
-        // its journal or it was found in the journal folder. It decides whether failure messages
-        // report that the previous translation was removed.
-        replacedPrevious = previousJournalPaths.Count > 0;
+        // Set whenever a previous install was rolled back, whether the caller passed its journal or
+        // it was found in the journal folder. It decides whether failure messages report that the
+        // previous translation was removed.
+        replacedPrevious = true;
       }
 
       // This is the last cancellation point before the new journal exists on disk.
