@@ -92,12 +92,8 @@ public sealed class DeviceAttestationService : IDisposable
         var nonce = await _api.GetDeviceNonceAsync().ConfigureAwait(false);
         // The install-id file and device collection run on the thread pool, keeping that work off
         // the caller's thread.
-        var (hash, snap) = await Task.Run(() =>
-        {
-            var install = _install.LoadOrCreateHash();
-            var dev = DeviceCollector.Collect();
-            return (install, dev);
-        }).ConfigureAwait(false);
+        var (hash, snap) = await Task.Run(() => (_install.LoadOrCreateHash(), DeviceCollector.Collect()))
+            .ConfigureAwait(false);
 
         var payload = new DeviceAttestationPayload
         {

@@ -81,13 +81,12 @@ public sealed class LiveSync
         // Zero or negative means the server gave no interval, so use 45; other values are clamped,
         // for example 5 becomes 20 and 900 becomes 600.
         var seconds = serverSeconds <= 0 ? DefaultSeconds : Math.Clamp(serverSeconds, MinSeconds, MaxSeconds);
-        TimeSpan span = activity switch
+        return activity switch
         {
             WindowActivity.Active => TimeSpan.FromSeconds(seconds),
             WindowActivity.Background => TimeSpan.FromSeconds(Math.Min(seconds * 2, MaxSeconds)),
             _ => TimeSpan.FromSeconds(Math.Min(Math.Max(seconds * 4, 180), MaxSeconds)),
         };
-        return span;
     }
 
     // Only a stamp that was non-empty before and differs now counts: a newly appearing stamp is a

@@ -127,8 +127,7 @@ public static class ProtocolParser
         foreach (char ch in value)
         {
             // Only ASCII letters and digits count, so non-ASCII letters such as "ş" are rejected.
-            bool ok = char.IsAsciiLetterOrDigit(ch) || ch == '-' || ch == '_';
-            if (!ok) return false;
+            if (!(char.IsAsciiLetterOrDigit(ch) || ch == '-' || ch == '_')) return false;
         }
         return true;
     }
