@@ -105,8 +105,8 @@ public static class PerformanceProfile
     /// <summary>Bilinmeyen değer otomatik sayılır — eski sürümden kalan ayar dosyası güvenle okunur.</summary>
     public static string Normalize(string? mode) => mode?.Trim().ToLowerInvariant() switch
     {
-        "on" => On,
-        "off" => Off,
+        On => On,
+        Off => Off,
         _ => Auto,
     };
 

@@ -257,9 +257,9 @@ public partial class SettingsView : UserControl
 
 		LightModeBox.Items.Clear();
 		(string Value, string Label)[] options = [
-			("auto", autoLabel),
-			("on", "Açık"),
-			("off", "Kapalı"),
+			(PerformanceProfile.Auto, autoLabel),
+			(PerformanceProfile.On, "Açık"),
+			(PerformanceProfile.Off, "Kapalı"),
 		];
 		foreach (var (value, label) in options)
 		{
@@ -268,7 +268,7 @@ public partial class SettingsView : UserControl
 
 		// These indexes must follow the order of the options array. Any unrecognised value shows
 		// as "auto".
-		LightModeBox.SelectedIndex = current switch { "on" => 1, "off" => 2, _ => 0 };
+		LightModeBox.SelectedIndex = current switch { PerformanceProfile.On => 1, PerformanceProfile.Off => 2, _ => 0 };
 	}
 
 	private void LightMode_Changed(object sender, SelectionChangedEventArgs e)

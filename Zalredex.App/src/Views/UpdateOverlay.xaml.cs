@@ -198,7 +198,7 @@ public partial class UpdateOverlay : UserControl
         var value = Math.Clamp(fraction, 0, 1);
         if (animate && Motion.Enabled)
         {
-            FillScale.BeginAnimation(ScaleTransform.ScaleXProperty, new DoubleAnimation(value, new Duration(TimeSpan.FromMilliseconds(250)))
+            FillScale.BeginAnimation(ScaleTransform.ScaleXProperty, new DoubleAnimation(value, Motion.Base)
             { EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut } });
         }
         else
