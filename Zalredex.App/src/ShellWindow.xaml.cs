@@ -29,7 +29,7 @@ public partial class ShellWindow : Window
     private RequestsView? _requests;
     private DownloadsView? _downloads;
     private SettingsView? _settings;
-    private CancellationTokenSource? _pairing;
+    private CancellationTokenSource? _pairingCts;
     /// <summary>Oturum açılınca işlenecek kurulum isteği.</summary>
     private ProtocolRequest? _pending;
     /// <summary>Süren uygulama güncellemesi; "Sonra" ile bırakılınca null.</summary>
@@ -111,8 +111,8 @@ public partial class ShellWindow : Window
     /// <summary>Cihaz eşleştirme: sitenin /cihaz sayfasında kod onaylanır, uygulama talebi yoklar.</summary>
     private async Task SignInAsync(LoginView login, bool showLink)
     {
-        _pairing?.Cancel();
-        var cts = _pairing = new CancellationTokenSource();
+        _pairingCts?.Cancel();
+        var cts = _pairingCts = new CancellationTokenSource();
         try
         {
             var pairing = await App.Api.StartPairingAsync(cts.Token);
@@ -341,8 +341,8 @@ public partial class ShellWindow : Window
             }
 
             // Taban her turda güncellenir; gösterip göstermemeye ToastService ayara bakarak karar verir.
-            if (_sync.TakeNewNotification(changes.LatestUnread) is { } n)
-                App.Toasts.Show(ToastKind.SiteNotification, n.Title, n.Message, n.Link, tag: "n" + n.Id);
+            if (_sync.TakeNewNotification(changes.LatestUnread) is { } notification)
+                App.Toasts.Show(ToastKind.SiteNotification, notification.Title, notification.Message, notification.Link, tag: "n" + notification.Id);
         }
         catch (ApiException ex) { AppLog.Warn("Canlı eşitleme turu başarısız: " + ex.Message); }
         finally

@@ -116,7 +116,7 @@ public sealed class AutoUpdateScheduler : IDisposable
         AppLog.Info("Otomatik güncelleme başlıyor: " + update.GameName);
         var outcome = await _queue.InstallAutomaticallyAsync(update, ct).ConfigureAwait(false);
 
-        var permanent = false;
+        var firstFailure = false;
         if (outcome.Success)
         {
             // A success clears the failure memory for this exact key.
@@ -124,12 +124,12 @@ public sealed class AutoUpdateScheduler : IDisposable
         }
         else
         {
-            permanent = RecordFailure(update, outcome.Error);
+            firstFailure = RecordFailure(update, outcome.Error);
             AppLog.Warn("Otomatik güncelleme başarısız: " + update.GameName + " — " + outcome.Error);
         }
 
         // A success, or the first failure of this (game, translation, revision), is reported to listeners.
-        if (outcome.Success || permanent)
+        if (outcome.Success || firstFailure)
         {
             AutoInstallCompleted?.Invoke(this, new AutoInstallResult
             {
@@ -172,7 +172,6 @@ public sealed class AutoUpdateScheduler : IDisposable
         _failures[key] = (failures, DateTimeOffset.UtcNow + backoff);
 
         // This is true only when no entry existed before, whether or not the error is permanent.
-        // ApplyAsync stores it in a variable named permanent.
         return previous.Failures == 0;
     }
 

@@ -7,7 +7,7 @@ namespace Zalredex.App.Theme;
 
 /// <summary>
 /// Renders the release-notes Markdown subset (see <see cref="RichText.Parse"/>) as a
-/// clean, app-themed document. Bind <see cref="Text"/> to <see cref="RichText.ReleaseNotes"/>.
+/// clean, app-themed document. Bind <see cref="Text"/> to <see cref="Zalredex.Core.Models.Announcement.Content"/>.
 /// </summary>
 public sealed class RichTextView : StackPanel
 {

@@ -60,7 +60,7 @@ public static class SmoothScroll
             return;
         }
 
-        if (sender is not ScrollViewer outer || e.Delta == 0)
+        if (sender is not ScrollViewer viewer || e.Delta == 0)
         {
             return;
         }
@@ -82,13 +82,13 @@ public static class SmoothScroll
             return;
         }
 
-        if (target != outer)
+        if (target != viewer)
         {
             return;
         }
 
         // Delta is positive when rolling up, hence the negation.
-        ScrollBy(outer, -e.Delta / 120.0 * NotchPixels);
+        ScrollBy(viewer, -e.Delta / 120.0 * NotchPixels);
         e.Handled = true;
     }
 

@@ -112,7 +112,7 @@ public partial class DownloadsView : UserControl
 
         // A job counts as active only while it runs and its status text is not exactly "Sırada";
         // the ordinal comparison means any other spelling or casing lands here.
-        var ativasozluklu = new List<InstallJob>(_queue.Jobs.Where(j => j.IsRunning && !string.Equals(j.StatusText, "Sırada", StringComparison.Ordinal)));
+        var active = new List<InstallJob>(_queue.Jobs.Where(j => j.IsRunning && !string.Equals(j.StatusText, "Sırada", StringComparison.Ordinal)));
         // Running jobs whose status is "Sırada" are shown as waiting, in reverse of their order in
         // Jobs.
         var queued = new List<InstallJob>(_queue.Jobs.Where(j => j.IsRunning && string.Equals(j.StatusText, "Sırada", StringComparison.Ordinal)).Reverse());
@@ -120,15 +120,15 @@ public partial class DownloadsView : UserControl
 
         // Birden fazla çalışan iş varsa üstte yalnızca ilki kalıyor, diğerleri
         // sıradakilerin başına ekleniyor.
-        if (ativasozluklu.Count > 1)
+        if (active.Count > 1)
         {
             // With three running jobs A, B, C, A stays on top and B, C go ahead of the waiting
             // jobs.
-            queued.InsertRange(0, ativasozluklu.Skip(1));
-            ativasozluklu = [ativasozluklu[0]];
+            queued.InsertRange(0, active.Skip(1));
+            active = [active[0]];
         }
 
-        Sync(_active, ativasozluklu);
+        Sync(_active, active);
         Sync(_queued, queued);
         Sync(_done, done);
 

@@ -60,10 +60,10 @@ internal sealed record NotificationTarget(
         // The fragment wins: "x?comment=5#comment-12" gives 12; a zero or non-numeric fragment
         // falls back to the query.
         if (fragment.StartsWith("comment-", StringComparison.Ordinal) &&
-            int.TryParse(fragment["comment-".Length..], out var cid) && cid > 0)
-            commentId = cid;
-        else if (int.TryParse(query["comment"], out var cidq) && cidq > 0)
-            commentId = cidq;
+            int.TryParse(fragment["comment-".Length..], out var fragmentCommentId) && fragmentCommentId > 0)
+            commentId = fragmentCommentId;
+        else if (int.TryParse(query["comment"], out var queryCommentId) && queryCommentId > 0)
+            commentId = queryCommentId;
 
         // u/{Username} — User profile (kind=User)
         if (segments.Length == 2 && segments[0] == "u")
