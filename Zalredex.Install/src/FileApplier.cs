@@ -178,10 +178,10 @@ public sealed class FileApplier
                 if (createdFiles.TryGetValue(relative, out var names))
                     foreach (string file in Directory.EnumerateFiles(path).ToList())
                     {
-                        string n = Path.GetFileName(file);
+                        string fileName = Path.GetFileName(file);
                         // Only names like "font.dat.tmp", next to the written "font.dat", are
                         // removed. The written file itself and unrelated files stay.
-                        if (names.Any(name => n.StartsWith(name + ".", StringComparison.OrdinalIgnoreCase)))
+                        if (names.Any(name => fileName.StartsWith(name + ".", StringComparison.OrdinalIgnoreCase)))
                             File.Delete(file);
                     }
                 // A folder that still holds anything is kept and reported, never force-deleted

@@ -347,19 +347,19 @@ public sealed class InstallEngine
     using var input = entry.Open();
     using var output = new FileStream(destination, FileMode.Create, FileAccess.Write, FileShare.None);
     var buffer = new byte[81920];
-    var onEntry = 0L;
+    var entryWritten = 0L;
     int read;
     while ((read = input.Read(buffer, 0, buffer.Length)) > 0)
     {
       ct.ThrowIfCancellationRequested();
-      onEntry += read;
+      entryWritten += read;
       // Girdinin beyan ettiği boyut ya da girdi/toplam üst sınırları aşılırsa durulur.
-      if (onEntry > entry.Length || onEntry > MaxEntryBytes
-          || alreadyWritten + onEntry > MaxTotalBytes)
+      if (entryWritten > entry.Length || entryWritten > MaxEntryBytes
+          || alreadyWritten + entryWritten > MaxTotalBytes)
         throw new InvalidDataException($"Arşiv beyan ettiğinden büyük açılıyor: {entry.FullName}");
       output.Write(buffer, 0, read);
     }
-    return onEntry;
+    return entryWritten;
   }
 
   /// <summary>Program verisindeki varsayılan yedek kökü.</summary>
@@ -607,18 +607,18 @@ public sealed class InstallEngine
     {
       foreach (var gameDir in Directory.EnumerateDirectories(backupRoot).ToList())
       {
-        foreach (var setDir in Directory.EnumerateDirectories(gameDir).ToList())
+        foreach (var translationDir in Directory.EnumerateDirectories(gameDir).ToList())
         {
-          foreach (var dayDir in Directory.EnumerateDirectories(setDir).ToList())
+          foreach (var installDir in Directory.EnumerateDirectories(translationDir).ToList())
           {
             // The trailing separator stops a journal backup under "…\20240101-120000x" from
             // protecting the folder "…\20240101-120000".
-            var prefix = Path.GetFullPath(dayDir) + Path.DirectorySeparatorChar;
+            var prefix = Path.GetFullPath(installDir) + Path.DirectorySeparatorChar;
             if (!protectedBackups.Any(p => p.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)))
-              CleanDirectory(dayDir);
+              CleanDirectory(installDir);
           }
           // Per-game and per-translation folders are removed only if pruning left them empty.
-          DeleteEmptyParents(setDir);
+          DeleteEmptyParents(translationDir);
         }
         DeleteEmptyParents(gameDir);
       }

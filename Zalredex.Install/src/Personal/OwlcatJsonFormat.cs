@@ -40,10 +40,10 @@ internal sealed class OwlcatJsonFormat : ILocalizationFormat
 
     public (byte[]? Output, int Count) Apply(byte[] turkish, IReadOnlyDictionary<string, string> edits)
     {
-        var edits2 = new List<(int Start, int Length, byte[] Replacement)>();
+        var replacements = new List<(int Start, int Length, byte[] Replacement)>();
         foreach (var slot in Scan(turkish))
             if (edits.TryGetValue(slot.Key, out var replacement) && slot.Value != replacement)
-                edits2.Add((
+                replacements.Add((
                     slot.Start,
                     slot.Length,
                     [
@@ -53,18 +53,18 @@ internal sealed class OwlcatJsonFormat : ILocalizationFormat
                     ]));
 
         // A null output tells the caller there is nothing to write.
-        if (edits2.Count == 0)
+        if (replacements.Count == 0)
             return (null, 0);
 
         // Splicing walks the file front to back, so edits must be in ascending start order; slots
         // never overlap because each is one string token.
-        edits2.Sort((a, b) => a.Start.CompareTo(b.Start));
+        replacements.Sort((a, b) => a.Start.CompareTo(b.Start));
         // Output size is the input length plus each edit's growth; replacing a 6-byte slot with an
         // 8-byte one adds 2.
-        var output = new byte[turkish.Length + edits2.Sum(r => r.Replacement.Length - r.Length)];
+        var output = new byte[turkish.Length + replacements.Sum(r => r.Replacement.Length - r.Length)];
         var readPos = 0;
         var writePos = 0;
-        foreach (var (start, length, replacement) in edits2)
+        foreach (var (start, length, replacement) in replacements)
         {
             turkish.AsSpan(readPos, start - readPos).CopyTo(output.AsSpan(writePos));
             writePos += start - readPos;
@@ -74,7 +74,7 @@ internal sealed class OwlcatJsonFormat : ILocalizationFormat
         }
 
         turkish.AsSpan(readPos).CopyTo(output.AsSpan(writePos));
-        return (output, edits2.Count);
+        return (output, replacements.Count);
     }
 
     /// <summary>Parses both plain top-level string keys and the GUID-keyed <c>strings</c> object.</summary>
