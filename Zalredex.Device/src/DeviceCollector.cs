@@ -39,7 +39,7 @@ public static partial class DeviceCollector
 
     /// <summary>
     /// Windows Sandbox / Windows 365 Cloud PC misafir hesabı tanımlaması (yalnız raporlama;
-    /// bu sinyalle engelleme/geçersiz sayma YOK — spec A-12). Büyük/küçük harf duyarsız karşılaştırır.
+    /// bu sinyalle engelleme/geçersiz sayma YOK). Büyük/küçük harf duyarsız karşılaştırır.
     /// </summary>
     public static bool IsSandbox(string? userName)
         => string.Equals(userName?.Trim(), SandboxUserName, StringComparison.OrdinalIgnoreCase);
