@@ -176,15 +176,15 @@ public static partial class DeviceCollector
     {
         using var searcher = new ManagementObjectSearcher(scope, query);
         using var results = searcher.Get();
-        foreach (ManagementBaseObject obj in results)
+        foreach (ManagementBaseObject row in results)
         {
-            using (obj)
+            using (row)
             {
-                var a = obj[fieldA]?.ToString();
-                var b = fieldB is null ? null : obj[fieldB]?.ToString();
+                var first = row[fieldA]?.ToString();
+                var second = fieldB is null ? null : row[fieldB]?.ToString();
                 // The first field may be null; Add treats a null the same as an empty value and
                 // skips it.
-                yield return (a!, b);
+                yield return (first!, second);
             }
         }
     }
@@ -239,11 +239,11 @@ public static partial class DeviceCollector
         var serials = new List<string>();
         using var searcher = new ManagementObjectSearcher(@"root\wmi", "SELECT SerialNumberID FROM WmiMonitorID");
         using var results = searcher.Get();
-        foreach (ManagementBaseObject obj in results)
+        foreach (ManagementBaseObject monitor in results)
         {
-            using (obj)
+            using (monitor)
             {
-                if (obj["SerialNumberID"] is ushort[] chars)
+                if (monitor["SerialNumberID"] is ushort[] chars)
                 {
                     // SerialNumberID is a zero-padded array of UTF-16 units, so reading stops at
                     // the first 0.

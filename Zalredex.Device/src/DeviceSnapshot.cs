@@ -2,8 +2,8 @@ using Zalredex.Core.Models;
 
 namespace Zalredex.Device;
 
-/// <summary>Output of a full toplama.</summary>
-/// <param name="Sandbox">True when the toplama ran inside a sandbox.</param>
+/// <summary>Output of a full device collection.</summary>
+/// <param name="Sandbox">True when the collection ran inside a sandbox.</param>
 public sealed record DeviceSnapshot(
     IReadOnlyList<DeviceComponent> Components,
     string? WinSidHash,
