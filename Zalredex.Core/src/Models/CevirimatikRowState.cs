@@ -1,4 +1,4 @@
 namespace Zalredex.Core.Models;
 
-/// <summary>Subtitle format row's four states.</summary>
+/// <summary>The four states of a <see cref="CevirimatikRow"/>.</summary>
 public enum CevirimatikRowState { Empty, Machine, Pending, Approved }
