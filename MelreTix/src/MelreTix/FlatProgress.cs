@@ -87,7 +87,7 @@ namespace MelreTix
             using (GraphicsPath barPath = Shapes.RoundedRect(
                        new RectangleF(track.X, track.Y, fill, track.Height), radius))
             using (LinearGradientBrush gradient = new LinearGradientBrush(track,
-                       Palette.Red, Color.FromArgb(255, 23, 68), LinearGradientMode.Horizontal))
+                       Palette.Red, Palette.RedHover, LinearGradientMode.Horizontal))
             {
                 g.FillPath(gradient, barPath);
             }

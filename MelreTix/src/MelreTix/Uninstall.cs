@@ -36,7 +36,7 @@ internal static class Uninstall {
                 Arguments = (silent ? "/UNINSTALL /GECICI /SILENT" : "/UNINSTALL /GECICI")
                     + $" \"/KLASOR={folder.TrimEnd(Path.DirectorySeparatorChar)}\""
             };
-            var bundledRuntime = Path.Combine(folder, "runtime");
+            var bundledRuntime = Path.Combine(folder, SetupCore.RuntimeFolder);
             // The temp copy would not find the runtime beside the exe, so it is pointed at the
             // runtime inside the install folder.
             if (Directory.Exists(bundledRuntime)) psi.EnvironmentVariables["DOTNET_ROOT"] = bundledRuntime;
@@ -83,7 +83,7 @@ internal static class Uninstall {
     /// <summary>Silinemeyen kurulum klasörünü, kısa bir beklemeden sonra arka planda cmd ile siler.</summary>
     private static void ScheduleRemoval(string appFolder) {
         var folder = Path.GetFullPath(appFolder).TrimEnd(Path.DirectorySeparatorChar);
-        if (!string.Equals(Path.GetFileName(folder), "Zalredex", StringComparison.OrdinalIgnoreCase)) return;
+        if (!string.Equals(Path.GetFileName(folder), SetupCore.AppFolderName, StringComparison.OrdinalIgnoreCase)) return;
         // The path goes into a cmd string, so a quote or % sign could break out of the quoting or
         // expand a variable.
         if (folder.Any(c => c == '"' || c == '%')) return;
