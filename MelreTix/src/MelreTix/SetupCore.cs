@@ -39,7 +39,7 @@ namespace MelreTix
 
         /// <summary>Çalışan programın ve kaldırıcının kurulduğu yer. Test kipinde geçici bir klasördür.</summary>
         public static string DefaultAppFolder { get; } = TestFolder
-           ?? Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), "Programs", "Zalredex");
+           ?? Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), "Programs", AppFolderName);
 
         /// <summary>Zalredex'nin kendi verileri.</summary>
         public static string DefaultDataFolder { get; } = Path.Combine(
@@ -176,12 +176,12 @@ namespace MelreTix
             // kept if it is new enough. Otherwise a machine-wide runtime must be present, or
             // nothing is changed.
             var payloadRuntime = RequiredRuntimeVersion(staging);
-            var keepTable = false;
+            var keepRuntime = false;
             if (payloadRuntime != null && !System.IO.Directory.Exists(Path.Combine(staging, RuntimeFolder)))
             {
                 if (RuntimeSatisfies(Path.Combine(appFolder, RuntimeFolder), payloadRuntime))
                 {
-                    keepTable = true;
+                    keepRuntime = true;
                 }
                 else if (!GlobalRuntimeAvailable(payloadRuntime))
                 {
@@ -192,7 +192,7 @@ namespace MelreTix
             }
 
             // --------------------------------------------------- takas
-            if (keepTable)
+            if (keepRuntime)
             {
                 // This path moves entries one by one so the existing runtime folder stays in
                 // place.
@@ -551,7 +551,7 @@ namespace MelreTix
             }
         }
 
-        // --------------------------- çalışma zamanı ortak tablosu -----------------------------
+        // --------------------------- çalışma zamanı -----------------------------
 
         /// <summary>Programın runtimeconfig dosyasında istediği Microsoft.WindowsDesktop.App sürümü.</summary>
         /// <returns>Belirtilmiyorsa null</returns>

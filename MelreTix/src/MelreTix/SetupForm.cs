@@ -20,13 +20,13 @@ namespace MelreTix
 
         public SetupForm()
         {
-            float s;
+            float scale;
             using (var g = CreateGraphics())
             {
-                s = g.DpiX / 96f;
+                scale = g.DpiX / 96f;
             }
 
-            Rectangle R(int x, int y, int w, int h) => new Rectangle((int)(x * s), (int)(y * s), (int)(w * s), (int)(h * s));
+            Rectangle R(int x, int y, int w, int h) => new Rectangle((int)(x * scale), (int)(y * scale), (int)(w * scale), (int)(h * scale));
 
             Text = "Çevirihane Kurulumu";
             Font = new Font("Segoe UI", 9f);
@@ -38,8 +38,8 @@ namespace MelreTix
             ClientSize = R(0, 0, 460, 232).Size;
             AcceptButton = _install;
 
-            _desktop = new FlatCheck(s) { Text = "Masaüstüne kısayol koy", Checked = true, Bounds = R(16, 80, 428, 26) };
-            _launch = new FlatCheck(s) { Text = "Kurulum bitince Çevirihane'yi başlat", Checked = true, Bounds = R(16, 110, 428, 26) };
+            _desktop = new FlatCheck(scale) { Text = "Masaüstüne kısayol koy", Checked = true, Bounds = R(16, 80, 428, 26) };
+            _launch = new FlatCheck(scale) { Text = "Kurulum bitince Çevirihane'yi başlat", Checked = true, Bounds = R(16, 110, 428, 26) };
             _folder.Bounds = R(16, 42, 338, 24);
             _folder.BackColor = Palette.Track;
             _folder.ForeColor = Palette.Ink;
